@@ -13,7 +13,7 @@ namespace MuertosSaver {
 
 // The full-screen saver window: a GL 3.3 context on the form, one frame of Choreo every tick.
 class Saver : Form {
-    GraphicsContext gc; IWindowInfo wi;
+    GraphicsContext gc;
     Choreo ch; Mesh[] mesh = new Mesh[Choreo.KINDS];
     int objP, bgP, postP, emptyVao, inst, fbo, hdr, W, H;
     readonly Stopwatch clock = Stopwatch.StartNew();
@@ -32,7 +32,7 @@ class Saver : Form {
 
     protected override void OnLoad(EventArgs e) {
         base.OnLoad(e);
-        Toolkit.Init();
+        Toolkit.Init(); IWindowInfo wi;
         if (Environment.OSVersion.Platform == PlatformID.Win32NT) wi = Utilities.CreateWindowsWindowInfo(Handle);
         else {
             Type x = Type.GetType("System.Windows.Forms.XplatUIX11, System.Windows.Forms");
