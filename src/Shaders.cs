@@ -1,8 +1,3 @@
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-using KeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using Bmd = System.Drawing.Imaging.BitmapData;
-
 namespace MuertosSaver
 {
     /// <summary>
