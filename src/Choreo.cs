@@ -89,10 +89,10 @@ class Choreo {
     // ---- the timeline clock
     public void Timeline(double t, out int scene, out float local, out float blend) {
         float L = sceneLen;
-        double L2 = t / L;
-        // With sceneLen 30 and t = 95, L2 is about 3.17, so scene is 0 and local is 5.
-        scene = (int)Math.Floor(L2) % 3;
-        local = (float)(t - Math.Floor(L2) * L);
+        double n = t / L;
+        // With sceneLen 30 and t = 95, n is about 3.17, so scene is 0 and local is 5.
+        scene = (int)Math.Floor(n) % 3;
+        local = (float)(t - Math.Floor(n) * L);
         // Blend runs from 0 at L - TRANS to 1 at L; with L = 30 it rises over 25.5..30 s.
         blend = local > L - TRANS ? Smooth((local - (L - TRANS)) / TRANS) : 0f;
     }
@@ -141,10 +141,10 @@ class Choreo {
     // Rows of figures scrolling sideways, alternate rows in opposite directions.
     int SceneLanes(bool toB, float t) {
         float hw = Aspect;
-        float dx = 0.26f * dens, dy = 0.33f * dens;
-        // Rows span x from -1.15 upward by dx; enough rows are made to cover about 2.3 units.
-        int nx = (int)Math.Ceiling(2.3f / dx) + 1;
-        float W = 2 * hw + 0.9f; int ny = (int)Math.Ceiling(W / dy);
+        float dy = 0.26f * dens, dx = 0.33f * dens;
+        // Rows span y from -1.15 upward by dy; enough rows are made to cover about 2.3 units.
+        int ny = (int)Math.Ceiling(2.3f / dy) + 1;
+        float W = 2 * hw + 0.9f; int nx = (int)Math.Ceiling(W / dx);
         int n = nx * ny; Ensure(n);
         Pose[] o = toB ? b : a;
         V3 c = new V3(0.65f * hw * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
@@ -154,19 +154,19 @@ class Choreo {
         // speeds up to 2.2x at the peak and never runs backwards.
         float FT = t + 0.6f * (t - Sin(w * t) / w);
         float buildup = 0.5f - 0.5f * Cos(w * t);
-        for (int r = 0; r < nx; r++) {
-            float x = -1.15f + r * dx;
+        for (int r = 0; r < ny; r++) {
+            float y = -1.15f + r * dy;
             float dir = r % 2 == 0 ? 1f : -1f;
             float speed = (0.08f + 0.04f * Hash(r, 3)) * dir;
-            float cell = W / ny;
+            float cell = W / nx;
             float lane = 0.12f * Sin(r * 2.1) - 0.04f;
-            for (int e = 0; e < ny; e++) {
-                int i = r * ny + e; int k = Kind[i];
+            for (int e = 0; e < nx; e++) {
+                int i = r * nx + e; int k = Kind[i];
                 // Wraps each figure into [-W/2, W/2); W exceeds the screen width by 0.9 so
                 // wrapping happens off-screen.
                 float u = Mod((float)e * cell + FT * speed + Hash(r, 5) * W, W) - W / 2;
                 float gp = u * 1.7f + r * 1.3f + t * 0.10f;
-                float rise = x + 0.06f * Sin(gp) + 0.02f * Sin(u * 3.7 - r);
+                float rise = y + 0.06f * Sin(gp) + 0.02f * Sin(u * 3.7 - r);
                 float tilt = 0.10f * Cos(gp);
                 // flyers float higher
                 float heave = Flyer(k) ? 0.07f + 0.05f * Sin(t * 1.3 + i) : 0.015f * Sin(t * 1.1 + i * 0.9);
@@ -216,33 +216,33 @@ class Choreo {
         o[1].R = Q.Axis(new V3(0, 1, 0), 0.40f) * Q.Axis(new V3(1, 0, 0), 0.10f);
         o[1].S = 0.26f; o[1].Glow = 0.5f + bz; o[1].Calm = 1;
         for (int l = 0; l < 5; l++) {
-            float z = 0.98f - l * 0.36f;
+            float y = 0.98f - l * 0.36f;
             float amp = 0.10f + 0.04f * Hash(l, 2);
             float dir = l % 2 == 0 ? 1f : -1f;
             float spd = 0.05f * dir;
-            float w = -0.35f + 0.12f * l;
-            float oscket = Sin(t * 0.55 + l * 1.7);
+            float z = -0.35f + 0.12f * l;
+            float swing = Sin(t * 0.55 + l * 1.7);
             for (int c = 0; c < p; c++) {
                 int i = 2 + l * p + c; int k = Kind[i];
                 float gu = (float)c / p * W + spd * t + Hash(l, 5) * W;
                 float u = Mod(gu, W) - W / 2;
                 float xn = 2f * u / W;
-                float rise = z + amp * (xn * xn - 1f) + 0.02f * oscket;
+                float rise = y + amp * (xn * xn - 1f) + 0.02f * swing;
                 // Slope of the parabola amp*(xn² - 1) with respect to u, used below as the tilt
                 // angle.
-                float y = amp * 4f * u / (W * W) * 2f;
-                float E = w + 0.1f * oscket * (1f - xn * xn);
+                float slope = amp * 4f * u / (W * W) * 2f;
+                float depth = z + 0.1f * swing * (1f - xn * xn);
                 float g = Beat(t - 0.3f * Math.Abs(u));
-                V3 at = new V3(u, rise - 0.07f, E);
+                V3 at = new V3(u, rise - 0.07f, depth);
                 if (Flyer(k)) // flyers hover above the garland
                     at += new V3(0.06f * Sin(t * 0.9 + c), 0.10f + 0.06f * Sin(t * 1.4 + c * 2.1), 0.1f);
                 o[i].P = at;
-                float heave = 0.25f * oscket * (1f - xn * xn) + 0.08f * Sin(t * 1.3 + c);
+                float heave = 0.25f * swing * (1f - xn * xn) + 0.08f * Sin(t * 1.3 + c);
                 if (Facing(k))
                     o[i].R = (Sin(t * 0.3 + c) < 0 ? Q.Axis(new V3(0, 1, 0), (float)Math.PI) : Q.Id) *
                              Q.Axis(new V3(0, 0, 1), 0.15f * Sin(t * 0.8 + c));
                 else
-                    o[i].R = Q.Axis(new V3(0, 0, 1), (float)Math.Atan(y) + 0.10f * heave) *
+                    o[i].R = Q.Axis(new V3(0, 0, 1), (float)Math.Atan(slope) + 0.10f * heave) *
                              Q.Axis(new V3(1, 0, 0), heave); // follows the slope of the garland
                 o[i].S = (0.105f / dens) * (1f + 0.05f * g) * (0.92f + 0.16f * Hash(i, 9));
                 o[i].Glow = g;
@@ -262,13 +262,13 @@ class Choreo {
     // A figure-eight path, morphing towards the outline shape as morph goes to 1,
     // slowly reoriented by three sines.
     static V3 Loop(float th, float morph, float t) {
-        float c = Sin(th), s = Cos(th);
-        V3 fig = new V3(1.55f * s, 0.62f * c * (1f + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
+        float s = Sin(th), c = Cos(th);
+        V3 fig = new V3(1.55f * c, 0.62f * s * (1f + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
                         0.42f * Sin(2 * th) + 0.15f * Cos(3 * th + t * 0.5));
         // th / 2π maps one loop revolution onto the curve parameter in [0,1).
-        V3 i = flyShape.At(th / 6.2831855f);
-        V3 ins = new V3(i.X, i.Y, 0.12f * Sin(3 * th));
-        V3 pnt = V3.Lerp(fig, ins, morph);
+        V3 o = flyShape.At(th / 6.2831855f);
+        V3 shape = new V3(o.X, o.Y, 0.12f * Sin(3 * th));
+        V3 pnt = V3.Lerp(fig, shape, morph);
         Q q = Q.Axis(new V3(0.3f, 1, 0.1f), 0.3f * Sin(t * 0.17) * (1 - 0.7f * morph)) *
               Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.13 + 1) * (1 - 0.7f * morph)) *
               Q.Axis(new V3(0, 1, 0), 0.25f * Sin(t * 1.6) * morph);
@@ -427,12 +427,12 @@ class Choreo {
         float C = t / per + Hash(i, 27) * 7f;
         int cy = (int)Math.Floor(C);
         float ph = C - cy;
-        int ss = cy * 7919 + i * 31;
-        float dur = (3f + 1.5f * Hash(ss, 28)) / per;
+        int seed = cy * 7919 + i * 31;
+        float dur = (3f + 1.5f * Hash(seed, 28)) / per;
         // About 30% of each figure's cycles add one full eased turn about Y lasting 3 to 4.5 s.
-        if (Hash(ss, 29) < 0.3f && ph < dur) {
-            float bel = 0.5f - 0.5f * Cos(Math.PI * ph / dur);
-            q = q * Q.Axis(new V3(0, 1, 0), bel * 2 * (float)Math.PI * (Hash(ss, 34) < 0.5f ? -1 : 1));
+        if (Hash(seed, 29) < 0.3f && ph < dur) {
+            float ease = 0.5f - 0.5f * Cos(Math.PI * ph / dur);
+            q = q * Q.Axis(new V3(0, 1, 0), ease * 2 * (float)Math.PI * (Hash(seed, 34) < 0.5f ? -1 : 1));
         }
         return q;
     }
