@@ -164,7 +164,7 @@ class Choreo {
                 int i = r * nx + e; int k = Kind[i];
                 // Wraps each figure into [-W/2, W/2); W exceeds the screen width by 0.9 so
                 // wrapping happens off-screen.
-                float u = Mod((float)e * cell + FT * speed + Hash(r, 5) * W, W) - W / 2;
+                float u = Mod(e * cell + FT * speed + Hash(r, 5) * W, W) - W / 2;
                 float gp = u * 1.7f + r * 1.3f + t * 0.10f;
                 float rise = y + 0.06f * Sin(gp) + 0.02f * Sin(u * 3.7 - r);
                 float tilt = 0.10f * Cos(gp);
@@ -268,11 +268,10 @@ class Choreo {
         // th / 2π maps one loop revolution onto the curve parameter in [0,1).
         V3 o = flyShape.At(th / 6.2831855f);
         V3 shape = new V3(o.X, o.Y, 0.12f * Sin(3 * th));
-        V3 pnt = V3.Lerp(fig, shape, morph);
         Q q = Q.Axis(new V3(0.3f, 1, 0.1f), 0.3f * Sin(t * 0.17) * (1 - 0.7f * morph)) *
               Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.13 + 1) * (1 - 0.7f * morph)) *
               Q.Axis(new V3(0, 1, 0), 0.25f * Sin(t * 1.6) * morph);
-        return Rot(q, pnt);
+        return Rot(q, V3.Lerp(fig, shape, morph));
     }
     /// <summary>
     /// Within the 19 s cycle the loop morphs into the outline between 8 and 10.5 s and stays there
@@ -330,14 +329,13 @@ class Choreo {
             V3 tg = Loop(th, M, t);
             // Tangent by a forward difference of 0.01 rad; nv and bd give an orthonormal frame
             // unless the tangent is parallel to Z.
-            V3 v = Loop(th + 0.01f, M, t) - tg; V3 tv = v.Norm;
+            V3 tv = (Loop(th + 0.01f, M, t) - tg).Norm;
             V3 nv = V3.Cross(tv, new V3(0, 0, 1)).Norm; V3 bd = V3.Cross(tv, nv);
             if (seat < 2) {                        // two of every three circle around the path
                 float w = th * 6 + t * 0.8f + seat * 3.14159f;
                 tg += (nv * Cos(w) + bd * Sin(w)) * (0.18f - 0.15f * M);
             }
-            V3 p = new V3(tg.X * 1.05f, tg.Y, tg.Z - 0.15f);
-            Pose B = default(Pose); B.P = p;
+            Pose B = default(Pose); B.P = new V3(tg.X * 1.05f, tg.Y, tg.Z - 0.15f);
             if (Facing(k))
                 B.R = Q.Axis(new V3(0, 0, 1), tv.X < 0 ? -Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(tv.Y, Math.Abs(tv.X)))) :
                              Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(tv.Y, Math.Abs(tv.X))))) *
