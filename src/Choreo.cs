@@ -210,7 +210,7 @@ class Choreo {
         Pose[] o = toB ? b : a;
         float bz = Beat(t);
         o[0].P = new V3(-0.10f, -0.30f + 0.015f * Sin(t * 0.6), 0.45f);
-        o[0].R = Q.Axis(new V3(0, 1, 0), 0.22f * Sin(t * 0.25)) * Q.Axis(new V3(0, 0, 1), 0.05f * Sin(t * 0.9 * 3.14159 / BAR));
+        o[0].R = Q.Axis(new V3(0, 1, 0), 0.22f * Sin(t * 0.25)) * Q.Axis(new V3(0, 0, 1), 0.05f * Sin(t * 0.9 * Math.PI / BAR));
         o[0].S = 0.36f * (1f + 0.025f * bz); o[0].Glow = bz; o[0].Calm = 1;
         o[1].P = new V3(0.62f, -0.55f, 0.2f);
         o[1].R = Q.Axis(new V3(0, 1, 0), 0.40f) * Q.Axis(new V3(1, 0, 0), 0.10f);
@@ -266,7 +266,7 @@ class Choreo {
         V3 fig = new V3(1.55f * c, 0.62f * s * (1f + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
                         0.42f * Sin(2 * th) + 0.15f * Cos(3 * th + t * 0.5));
         // th / 2π maps one loop revolution onto the curve parameter in [0,1).
-        V3 o = flyShape.At(th / 6.2831855f);
+        V3 o = flyShape.At(th / (2 * (float)Math.PI));
         V3 shape = new V3(o.X, o.Y, 0.12f * Sin(3 * th));
         Q q = Q.Axis(new V3(0.3f, 1, 0.1f), 0.3f * Sin(t * 0.17) * (1 - 0.7f * morph)) *
               Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.13 + 1) * (1 - 0.7f * morph)) *
@@ -332,7 +332,7 @@ class Choreo {
             V3 tv = (Loop(th + 0.01f, M, t) - tg).Norm;
             V3 nv = V3.Cross(tv, new V3(0, 0, 1)).Norm; V3 bd = V3.Cross(tv, nv);
             if (seat < 2) {                        // two of every three circle around the path
-                float w = th * 6 + t * 0.8f + seat * 3.14159f;
+                float w = th * 6 + t * 0.8f + seat * (float)Math.PI;
                 tg += (nv * Cos(w) + bd * Sin(w)) * (0.18f - 0.15f * M);
             }
             Pose B = default(Pose); B.P = new V3(tg.X * 1.05f, tg.Y, tg.Z - 0.15f);
